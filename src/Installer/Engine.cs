@@ -28,7 +28,7 @@ namespace PelneNor.Distribution {
         internal static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "SelroRel Studios", Title);
         internal static readonly string App = Path.Combine(Root, Brand + ".exe");
         internal static readonly string Self = Assembly.GetExecutingAssembly().Location;
-        internal static readonly string[] Origins = { "https://launcher.selrorel.example", "https://militarytycoon.selrorel.example", "https://pelnenor-selrorel.example" };
+        internal static readonly string[] Origins = Environment.GetEnvironmentVariable("SELROREL_ORIGIN")?.Split(' ') ?? new[] { "https://launcher.selrorel.example", "https://militarytycoon.selrorel.example", "https://pelnenor-selrorel.example" };
         internal static readonly HttpClient Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(4) };
         static readonly Regex Number = new Regex(@"^(0|[1-9]\d{0,4})\.(0|[1-9]\d{0,4})\.(0|[1-9]\d{0,4})$");
         static readonly Regex Digest = new Regex(@"^[0-9a-f]{64}$");
@@ -118,10 +118,11 @@ namespace PelneNor.Distribution {
         internal static long History(string name) { return Registry.GetValue(HistoryKey, name, 0L) is long value ? value : 0; }
         internal static bool SupportsLicensedLaunch(string installed) { Version version; return Version.TryParse(installed, out version) && version >= new Version(0, 15, 1); }
         internal static void PlaySession() { bool created; using (var mutex = new Mutex(true, @"Local\SelroRel.PelneNor.PlaySession", out created)) { if (!created) return; var installed = Installed(); if (installed == null) throw new FileNotFoundException("PelneNor ist nicht installiert."); var grant = Membership.Request<LaunchGrant>("play/issue", "").GetAwaiter().GetResult(); if (grant == null || grant.ticket == null || !Digest.IsMatch(grant.ticket)) throw new InvalidDataException("Der Lizenzdienst hat den Spielstart nicht bestätigt."); if (!SupportsLicensedLaunch(installed)) throw new InvalidOperationException("Bitte aktualisiere PelneNor in deiner SelroRel-Bibliothek."); var exe = Game(installed); var name = Registry.GetValue(HistoryKey, "PlayerName", "") as string; var start = new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false }; start.EnvironmentVariables["SELROREL_PLAY_TICKET"] = grant.ticket; if (!string.IsNullOrWhiteSpace(name) && Regex.IsMatch(name, @"^[\p{L}\p{N} _.-]{1,24}$")) start.Arguments = "-mr-name \"" + name + "\""; var process = Process.Start(start); try { var timer = Stopwatch.StartNew(); var basePlaySeconds = History("Seconds"); Registry.SetValue(HistoryKey, "LastUtc", DateTime.UtcNow.Ticks, RegistryValueKind.QWord); while (!process.WaitForExit(10000)) Registry.SetValue(HistoryKey, "Seconds", basePlaySeconds + (long)timer.Elapsed.TotalSeconds, RegistryValueKind.QWord); Registry.SetValue(HistoryKey, "Seconds", basePlaySeconds + (long)timer.Elapsed.TotalSeconds, RegistryValueKind.QWord); } finally { process.Dispose(); } } }
+        internal static void Open(string url) { Process.Start(Type.GetType("Mono.Runtime") == null ? new ProcessStartInfo(url) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", url) { UseShellExecute = false }); }
         static string ShortcutPath(Environment.SpecialFolder place) { return Path.Combine(Environment.GetFolderPath(place), "PelneNor.lnk"); }
         internal static void Register(string version) {
             Directory.CreateDirectory(Root); LauncherUpdates.CopyAtomic(Self, App);
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic shell = Activator.CreateInstance(Type.GetType("WScript.Shell")??Type.GetTypeFromProgID("WScript.Shell"));
             var place = Environment.SpecialFolder.Programs;
             var launcher = shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(place), "SelroRel - Launcher.lnk"));
             launcher.TargetPath = App; launcher.WorkingDirectory = Root; launcher.IconLocation = App + ",0"; launcher.Save();

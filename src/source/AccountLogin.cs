@@ -24,7 +24,7 @@ namespace PelneNor.Distribution
     /// </summary>
     internal static class AccountLogin
     {
-        private const string Endpoint = "https://konto.selrorel.de/realms/selrorel/protocol/openid-connect/";
+        private static readonly string Endpoint = (Environment.GetEnvironmentVariable("SELROREL_LOGIN") ?? "https://konto.selrorel.de") + "/realms/selrorel/protocol/openid-connect/";
         private const string Callback = "http://127.0.0.1:49197/callback/";
         private const string Settings = @"Software\SelroRel Studios\Launcher";
         private static readonly SemaphoreSlim RefreshLock = new SemaphoreSlim(1);
@@ -154,7 +154,7 @@ namespace PelneNor.Distribution
             {
                 string url = Endpoint + "auth?response_type=code&client_id=selrorel-launcher&scope=openid%20email%20profile&redirect_uri=" + Uri.EscapeDataString(Callback) +
                     "&code_challenge_method=S256&code_challenge=" + challenge + "&state=" + state + "&prompt=login";
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                Store.Open(url);
                 Task<string> received = Receive(listener, state);
                 if (await Task.WhenAny(received, Task.Delay(TimeSpan.FromMinutes(8))).ConfigureAwait(false) != received)
                     throw new IOException("Die Browseranmeldung ist abgelaufen.");

@@ -708,7 +708,7 @@ namespace PelneNor.Distribution
         private async Task Commerce()
         {
             if(busy||shopping)return;bool code=page==2;if(!code)using(Form confirm=new Form{Text="Bestellung prüfen",ClientSize=new Size(500,245),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false})
-            {Label copy=new Label{Text="PelneNor für Windows · Digitale Spiellizenz\nGesamtpreis 8,99 € · Einmalige Zahlung mit Guthaben\nAnbieter: SelroRel Community\nDownload nach Freischaltung in der Bibliothek."};copy.SetBounds(18,18,460,100);LinkLabel terms=new LinkLabel{Text="Kaufbedingungen und Widerruf"};terms.SetBounds(18,122,410,30);terms.LinkClicked+=(sender,args)=>Process.Start(Store.Origins[0]+"/kaufbedingungen");Button pay=new Button{Text="Zahlungspflichtig kaufen",DialogResult=DialogResult.OK};pay.SetBounds(18,175,245,44);Button cancel=new Button{Text="Abbrechen",DialogResult=DialogResult.Cancel};cancel.SetBounds(282,175,165,44);confirm.Controls.AddRange(new Control[]{copy,terms,pay,cancel});confirm.CancelButton=cancel;if(confirm.ShowDialog(this)!=DialogResult.OK)return;}shopping=true;ShowPage(page);
+            {Label copy=new Label{Text="PelneNor für Windows · Digitale Spiellizenz\nGesamtpreis 8,99 € · Einmalige Zahlung mit Guthaben\nAnbieter: SelroRel Community\nDownload nach Freischaltung in der Bibliothek."};copy.SetBounds(18,18,460,100);LinkLabel terms=new LinkLabel{Text="Kaufbedingungen und Widerruf"};terms.SetBounds(18,122,410,30);terms.LinkClicked+=(sender,args)=>Store.Open(Store.Origins[0]+"/kaufbedingungen");Button pay=new Button{Text="Zahlungspflichtig kaufen",DialogResult=DialogResult.OK};pay.SetBounds(18,175,245,44);Button cancel=new Button{Text="Abbrechen",DialogResult=DialogResult.Cancel};cancel.SetBounds(282,175,165,44);confirm.Controls.AddRange(new Control[]{copy,terms,pay,cancel});confirm.CancelButton=cancel;if(confirm.ShowDialog(this)!=DialogResult.OK)return;}shopping=true;ShowPage(page);
             string result;
             try{accountState=await Membership.Request<AccountState>(code?"redeem":"buy",code?input.Text:"pelnenor:899:EUR");input.Clear();result=code?"Code eingelöst.":"Kauf abgeschlossen. Bestellnummer "+accountState.order.id;}
             catch(Exception error){result=error.Message;}
@@ -784,8 +784,7 @@ namespace PelneNor.Distribution
                 link.ImageAlign=ContentAlignment.MiddleLeft;link.TextAlign=ContentAlignment.MiddleLeft;
                 link.TextImageRelation=TextImageRelation.ImageBeforeText;
                 link.BackColor=featuredCopy.BackColor;link.Text=n==0?"   Fahrzeuge und Sitze":"   Zusammen spielen";
-                link.Click+=(sender,e)=>Process.Start(new ProcessStartInfo(Store.Origins[0]+"/wiki#"+anchor)
-                {UseShellExecute=true});
+                link.Click+=(sender,e)=>Store.Open(Store.Origins[0]+"/wiki#"+anchor);
                 catalog.Controls.Add(link);
             }
         }

@@ -46,11 +46,11 @@ namespace PelneNor.Distribution {
         internal static async Task<bool> StartIfNew(System.Threading.CancellationToken lifetime) {
             using (var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(lifetime)) {
                 timeout.CancelAfter(TimeSpan.FromSeconds(15));
-                var document = Verify(await Store.Fetch("https://launcher.selrorel.example/api/launcher/stable.json", 16000, timeout.Token));
+                var document = Verify(await Store.Fetch(Store.Origins[0] + "/api/launcher/stable.json", 16000, timeout.Token));
                 if (new Version(document.version) <= Assembly.GetExecutingAssembly().GetName().Version) {
                     return false;
                 }
-                var bytes = await Store.Fetch("https://launcher.selrorel.example/download/SelroRel-Launcher.exe", document.size, timeout.Token);
+                var bytes = await Store.Fetch(Store.Origins[0] + "/download/SelroRel-Launcher.exe", document.size, timeout.Token);
                 using (var sha = SHA256.Create()) {
                     if (bytes.Length != document.size || Store.Hex(sha.ComputeHash(bytes)) != document.sha256) {
                         throw new InvalidDataException("Die Prüfsumme des Launcher-Updates stimmt nicht.");
@@ -97,7 +97,7 @@ namespace PelneNor.Distribution {
 
         internal static void MigrateLegacyEntry() {
             if (File.Exists(LegacyApp)) { CopyAtomic(Store.Self, LegacyApp); }
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic shell = Activator.CreateInstance(Type.GetType("WScript.Shell")??Type.GetTypeFromProgID("WScript.Shell"));
             foreach(var parent in new[] { Environment.SpecialFolder.Programs,
                                            Environment.SpecialFolder.DesktopDirectory }) {
                 var path = Path.Combine(Environment.GetFolderPath(parent), "PelneNor.lnk");
