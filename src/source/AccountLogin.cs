@@ -147,7 +147,7 @@ namespace PelneNor.Distribution
             string verifier = RandomValue(), state = RandomValue(), challenge;
             using (SHA256 algorithm = SHA256.Create()) challenge = Base64Url(algorithm.ComputeHash(Encoding.ASCII.GetBytes(verifier)));
             TcpListener listener = new TcpListener(IPAddress.Loopback, 49197);
-            listener.ExclusiveAddressUse = true;
+            listener.ExclusiveAddressUse = Type.GetType("Mono.Runtime") == null;
             listener.Start(1);
             string code;
             try
