@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using PelneNor.Distribution;
 using Xunit;
 
@@ -21,17 +22,59 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task BuyingWithoutBalanceRedeemingAndPlayingAreRefused()
+    public void CheckOfAnAccountWithoutTheGame()
+    {
+        Host.Pump(Host.SignIn("ida"));
+        using (Launcher launcher = Host.Open())
+        {
+            Assert.Equal("Zum Spielen PelneNor kaufen oder einen Produkt-Key einlösen.", Host.Field<Label>(launcher, "state").Text);
+            Assert.True(Host.Field<Button>(launcher, "discover").Visible);
+        }
+    }
+
+    [Fact]
+    public void BuyIsUnpaidUntilTheAccountHasBalance()
+    {
+        Host.Pump(Host.SignIn("jonas"));
+        Host.Publish("0.16.0", Host.Game);
+        using (Launcher launcher = Host.Open())
+        {
+            Label state = Host.Field<Label>(launcher, "state");
+            Host.Answer(confirm => Host.Click(confirm, "Abbrechen"));
+            Host.Pump((Task)Host.Call(launcher, "Commerce"));
+            Assert.Equal("Zum Spielen PelneNor kaufen oder einen Produkt-Key einlösen.", state.Text);
+            Host.Answer(confirm => Host.Click(confirm, "Zahlungspflichtig kaufen"));
+            Host.Pump((Task)Host.Call(launcher, "Commerce"));
+            Assert.Equal("Zahlung nicht bestätigt: Dein Guthaben reicht nicht aus.", state.Text);
+            Host.Server.Credit("jonas", 1000);
+            Host.Answer(confirm => Host.Click(confirm, "Zahlungspflichtig kaufen"));
+            Host.Pump((Task)Host.Call(launcher, "Commerce"));
+            Assert.StartsWith("Kauf abgeschlossen. Bestellnummer SR-", state.Text);
+            Assert.Equal("1,01 € Guthaben", Host.Field<Label>(launcher, "balance").Text);
+            Assert.Equal("Installieren", Host.Field<Button>(launcher, "action").Text);
+        }
+    }
+
+    [Fact]
+    public void RedeemRefusesEveryCode()
+    {
+        Host.Pump(Host.SignIn("klara"));
+        using (Launcher launcher = Host.Open())
+        {
+            Host.Field<Button[]>(launcher, "tabs")[2].PerformClick();
+            foreach (string code in new[] { "ABCD-EFGH-IJKL-MNOP", "" })
+            {
+                Host.Field<TextBox>(launcher, "input").Text = code;
+                Host.Pump((Task)Host.Call(launcher, "Commerce"));
+                Assert.Equal("Dieser Code ist ungültig oder wurde bereits eingelöst.", Host.Field<Label>(launcher, "state").Text);
+            }
+        }
+    }
+
+    [Fact]
+    public async Task PlayIsRefusedByTheLicenceService()
     {
         await Host.SignIn("bruno");
-        var buy = await Assert.ThrowsAsync<IOException>(() => Membership.Request("buy", "pelnenor:899:EUR"));
-        Assert.Equal("Zahlung nicht bestätigt: Dein Guthaben reicht nicht aus.", buy.Message);
-        foreach (string code in new[] { "ABCD-EFGH-IJKL-MNOP", "" })
-        {
-            var redeem = await Assert.ThrowsAsync<IOException>(() => Membership.Request("redeem", code));
-            Assert.Equal("Dieser Code ist ungültig oder wurde bereits eingelöst.", redeem.Message);
-        }
-        Assert.False((await Membership.Request("account", null)).owned);
         Directory.CreateDirectory(Path.GetDirectoryName(Store.Game("0.16.0")));
         File.WriteAllText(Store.Game("0.16.0"), "");
         File.WriteAllText(Path.Combine(Store.Root, "current.txt"), "0.16.0");
@@ -40,7 +83,7 @@ public class AccountTests
             var play = Assert.Throws<IOException>(() => Store.PlaySession());
             Assert.Equal("Der Lizenzdienst hat den Spielstart abgelehnt.", play.Message);
         }
-        finally { Store.RemoveTree(Path.Combine(Store.Root, "versions")); File.Delete(Path.Combine(Store.Root, "current.txt")); }
+        finally { Host.Uninstall(); }
     }
 
     [Fact]

@@ -1,4 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Threading;
 using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -25,6 +30,68 @@ static class Host
     {
         Environment.SetEnvironmentVariable("SELROREL_USER", user);
         await AccountLogin.Login(false);
+    }
+
+    /// <summary>Signs the user in and has the account own PelneNor: the balance comes from the test's own call on the stand-in.</summary>
+    internal static void Own(string user)
+    {
+        Pump(SignIn(user));
+        Server.Credit(user, 899);
+        Pump(Membership.Request("buy", "pelnenor:899:EUR"));
+    }
+
+    internal static void Uninstall()
+    {
+        Store.RemoveTree(Path.Combine(Store.Root, "versions"));
+        File.Delete(Path.Combine(Store.Root, "current.txt"));
+    }
+
+    /// <summary>Serves a game package of the given entries (each with placeholder bytes) as the latest release.</summary>
+    internal static Release Publish(string version, params string[] entries)
+    {
+        Server.Publish(Package(entries), version);
+        return Store.Verify(Encoding.UTF8.GetString(Pump(Store.Fetch(Store.Origins[0] + "/api/library/releases/latest.json", 100000, CancellationToken.None))));
+    }
+    internal static readonly string[] Game = { "PelneNor/PelneNor.exe", "PelneNor/UnityPlayer.dll", "PelneNor/PelneNor_Data/globalgamemanagers" };
+    internal static byte[] Package(params string[] entries)
+    {
+        using (MemoryStream buffer = new MemoryStream())
+        {
+            using (ZipArchive zip = new ZipArchive(buffer, ZipArchiveMode.Create))
+                foreach (string entry in entries) using (Stream stream = zip.CreateEntry(entry).Open()) stream.Write(Encoding.UTF8.GetBytes(entry), 0, entry.Length);
+            return buffer.ToArray();
+        }
+    }
+
+    /// <summary>Opens the launcher window as Main does and waits for its first version check.</summary>
+    internal static Launcher Open()
+    {
+        Launcher launcher = new Launcher();
+        launcher.Show();
+        DateTime end = DateTime.UtcNow.AddSeconds(60);
+        while (!Field<System.Windows.Forms.Timer>(launcher, "timer").Enabled && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(5); }
+        return launcher;
+    }
+
+    /// <summary>Handles the next modal windows (dialogs, message boxes) in turn, as a user would.</summary>
+    internal static void Answer(params Action<Form>[] steps)
+    {
+        Queue<Action<Form>> next = new Queue<Action<Form>>(steps);
+        Form last = null;
+        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (s, e) =>
+        {
+            Form form = Application.OpenForms.Cast<Form>().LastOrDefault(open => open.Modal && open.Visible);
+            if (form == null || form == last) return;
+            last = form;
+            form.BeginInvoke(next.Dequeue(), form);
+            if (next.Count == 0) timer.Dispose();
+        };
+        timer.Start();
+    }
+    internal static void Click(Control parent, string text)
+    {
+        parent.Controls.OfType<Button>().First(button => button.Text == text).PerformClick();
     }
 
     /// <summary>Runs the window's messages until the task ends, as Application.Run would.</summary>
