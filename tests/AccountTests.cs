@@ -24,51 +24,60 @@ public class AccountTests
     [Fact]
     public void CheckOfAnAccountWithoutTheGame()
     {
-        Host.Pump(Host.SignIn("ida"));
-        using (Launcher launcher = Host.Open())
+        Host.Ui(() =>
         {
-            Assert.Equal("Zum Spielen PelneNor kaufen oder einen Produkt-Key einlösen.", Host.Field<Label>(launcher, "state").Text);
-            Assert.True(Host.Field<Button>(launcher, "discover").Visible);
-        }
+            Host.Pump(Host.SignIn("ida"));
+            using (Launcher launcher = Host.Open())
+            {
+                Assert.Equal("Zum Spielen PelneNor kaufen oder einen Produkt-Key einlösen.", Host.Field<Label>(launcher, "state").Text);
+                Assert.True(Host.Field<Button>(launcher, "discover").Visible);
+            }
+        });
     }
 
     [Fact]
     public void BuyIsUnpaidUntilTheAccountHasBalance()
     {
-        Host.Pump(Host.SignIn("jonas"));
-        Host.Publish("0.16.0", Host.Game);
-        using (Launcher launcher = Host.Open())
+        Host.Ui(() =>
         {
-            Label state = Host.Field<Label>(launcher, "state");
-            Host.Answer(confirm => Host.Click(confirm, "Abbrechen"));
-            Host.Pump((Task)Host.Call(launcher, "Commerce"));
-            Assert.Equal("Zum Spielen PelneNor kaufen oder einen Produkt-Key einlösen.", state.Text);
-            Host.Answer(confirm => Host.Click(confirm, "Zahlungspflichtig kaufen"));
-            Host.Pump((Task)Host.Call(launcher, "Commerce"));
-            Assert.Equal("Zahlung nicht bestätigt: Dein Guthaben reicht nicht aus.", state.Text);
-            Host.Server.Credit("jonas", 1000);
-            Host.Answer(confirm => Host.Click(confirm, "Zahlungspflichtig kaufen"));
-            Host.Pump((Task)Host.Call(launcher, "Commerce"));
-            Assert.StartsWith("Kauf abgeschlossen. Bestellnummer SR-", state.Text);
-            Assert.Equal("1,01 € Guthaben", Host.Field<Label>(launcher, "balance").Text);
-            Assert.Equal("Installieren", Host.Field<Button>(launcher, "action").Text);
-        }
+            Host.Pump(Host.SignIn("jonas"));
+            Host.Publish("0.16.0", Host.Game);
+            using (Launcher launcher = Host.Open())
+            {
+                Label state = Host.Field<Label>(launcher, "state");
+                Host.Answer(confirm => Host.Click(confirm, "Abbrechen"));
+                Host.Pump((Task)Host.Call(launcher, "Commerce"));
+                Assert.Equal("Zum Spielen PelneNor kaufen oder einen Produkt-Key einlösen.", state.Text);
+                Host.Answer(confirm => Host.Click(confirm, "Zahlungspflichtig kaufen"));
+                Host.Pump((Task)Host.Call(launcher, "Commerce"));
+                Assert.Equal("Zahlung nicht bestätigt: Dein Guthaben reicht nicht aus.", state.Text);
+                Host.Server.Credit("jonas", 1000);
+                Host.Answer(confirm => Host.Click(confirm, "Zahlungspflichtig kaufen"));
+                Host.Pump((Task)Host.Call(launcher, "Commerce"));
+                Assert.StartsWith("Kauf abgeschlossen. Bestellnummer SR-", state.Text);
+                Assert.Equal("1,01 € Guthaben", Host.Field<Label>(launcher, "balance").Text);
+                Assert.Equal("Installieren", Host.Field<Button>(launcher, "action").Text);
+            }
+        });
     }
 
     [Fact]
     public void RedeemRefusesEveryCode()
     {
-        Host.Pump(Host.SignIn("klara"));
-        using (Launcher launcher = Host.Open())
+        Host.Ui(() =>
         {
-            Host.Field<Button[]>(launcher, "tabs")[2].PerformClick();
-            foreach (string code in new[] { "ABCD-EFGH-IJKL-MNOP", "" })
+            Host.Pump(Host.SignIn("klara"));
+            using (Launcher launcher = Host.Open())
             {
-                Host.Field<TextBox>(launcher, "input").Text = code;
-                Host.Pump((Task)Host.Call(launcher, "Commerce"));
-                Assert.Equal("Dieser Code ist ungültig oder wurde bereits eingelöst.", Host.Field<Label>(launcher, "state").Text);
+                Host.Field<Button[]>(launcher, "tabs")[2].PerformClick();
+                foreach (string code in new[] { "ABCD-EFGH-IJKL-MNOP", "" })
+                {
+                    Host.Field<TextBox>(launcher, "input").Text = code;
+                    Host.Pump((Task)Host.Call(launcher, "Commerce"));
+                    Assert.Equal("Dieser Code ist ungültig oder wurde bereits eingelöst.", Host.Field<Label>(launcher, "state").Text);
+                }
             }
-        }
+        });
     }
 
     [Fact]

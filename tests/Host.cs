@@ -17,19 +17,34 @@ using SelroRel.StandIn;
 static class Host
 {
     internal static readonly Server Server;
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> work = new System.Collections.Concurrent.BlockingCollection<Action>();
 
     static Host()
     {
         if (!Environment.GetEnvironmentVariable("HOME").StartsWith("/tmp/pelnenor-tests/")) throw new InvalidOperationException("Tests run only with tests/test.runsettings.");
-        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
         Environment.SetEnvironmentVariable("BROWSER", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/browser.sh")));
         Server = new Server(new Uri(Store.Origins[0]).Port);
+        Thread ui = new Thread(() => { foreach (Action next in work.GetConsumingEnumerable()) next(); }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
     }
 
     internal static async Task SignIn(string user)
     {
         Environment.SetEnvironmentVariable("SELROREL_USER", user);
         await AccountLogin.Login(false);
+    }
+
+    /// <summary>Runs a test's body on the one window thread, as the launcher's windows all live on Main's thread.</summary>
+    internal static void Ui(Action body)
+    {
+        Exception failure = null;
+        using (ManualResetEventSlim done = new ManualResetEventSlim())
+        {
+            work.Add(() => { try { body(); } catch (Exception error) { failure = error; } finally { done.Set(); } });
+            done.Wait();
+        }
+        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
     /// <summary>Signs the user in and has the account own PelneNor: the balance comes from the test's own call on the stand-in.</summary>

@@ -52,7 +52,7 @@ namespace SelroRel.StandIn
             for (int n = 1; n + 1 < args.Length; n += 2)
             {
                 if (args[n] == "--package") server.Publish(File.ReadAllBytes(args[n + 1]), args[Array.IndexOf(args, "--version") + 1]);
-                if (args[n] == "--launcher") server.PublishLauncher(File.ReadAllBytes(args[n + 1]));
+                if (args[n] == "--launcher") server.PublishLauncher(args[n + 1]);
             }
             Console.WriteLine("SelroRel-Stand-in auf http://127.0.0.1:" + args[0]);
             System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
@@ -94,9 +94,10 @@ namespace SelroRel.StandIn
         }
 
         /// <summary>Serves a launcher build; its version is that file's assembly version.</summary>
-        public void PublishLauncher(byte[] file)
+        public void PublishLauncher(string path)
         {
-            string version = Assembly.Load(file).GetName().Version.ToString();
+            byte[] file = File.ReadAllBytes(path);
+            string version = AssemblyName.GetAssemblyName(path).Version.ToString();
             lock (this)
             {
                 launcher = file;
