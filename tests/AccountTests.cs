@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using PelneNor.Distribution;
@@ -96,27 +97,50 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task FriendsRequestAcceptAndRemove()
+    public void FriendsWindowRequestAcceptAndRemove()
     {
-        await Host.SignIn("carla");
-        var carla = await Membership.Request<FriendRoster>("friends", "{\"action\":\"profile\",\"name\":\"Carla\"}");
-        await Host.SignIn("dario");
-        var dario = await Membership.Request<FriendRoster>("friends", null);
-        Assert.Equal(20, dario.code.Length);
-        string typed = string.Join("-", carla.code.Substring(0, 10), carla.code.Substring(10)).ToLowerInvariant();
-        var sent = await Membership.Request<FriendRoster>("friends", "{\"action\":\"request\",\"code\":\"" + typed + "\"}");
-        Assert.Contains(sent.peers, peer => peer.code == carla.code && peer.state == "outgoing" && peer.name == "Carla");
-        var unknown = await Assert.ThrowsAsync<IOException>(() => Membership.Request<FriendRoster>("friends", "{\"action\":\"request\",\"code\":\"ZZZZ\"}"));
-        Assert.Equal("Diesen Freundescode gibt es nicht.", unknown.Message);
-        var own = await Assert.ThrowsAsync<IOException>(() => Membership.Request<FriendRoster>("friends", "{\"action\":\"request\",\"code\":\"" + dario.code + "\"}"));
-        Assert.Equal("Das ist dein eigener Freundescode.", own.Message);
-        await Host.SignIn("carla");
-        Assert.Contains((await Membership.Request<FriendRoster>("friends", null)).peers, peer => peer.code == dario.code && peer.state == "incoming");
-        var accepted = await Membership.Request<FriendRoster>("friends", "{\"action\":\"accept\",\"code\":\"" + dario.code + "\"}");
-        Assert.Contains(accepted.peers, peer => peer.code == dario.code && peer.state == "friend");
-        await Host.SignIn("dario");
-        Assert.Contains((await Membership.Request<FriendRoster>("friends", null)).peers, peer => peer.code == carla.code && peer.state == "friend");
-        Assert.Empty((await Membership.Request<FriendRoster>("friends", "{\"action\":\"remove\",\"code\":\"" + carla.code + "\"}")).peers);
+        Host.Ui(() =>
+        {
+            Host.Pump(Host.SignIn("carla"));
+            using (Launcher launcher = Host.Open())
+            using (Form window = (Form)Activator.CreateInstance(typeof(Launcher).GetNestedType("FriendsWindow", System.Reflection.BindingFlags.NonPublic), launcher))
+            {
+                Label status = Host.Field<Label>(window, "status");
+                ListView people = Host.Field<ListView>(window, "people");
+                TextBox friendCode = Host.Field<TextBox>(window, "friendCode");
+                Action<string> click = name => { Host.Field<Button>(window, name).PerformClick(); Host.Pump(System.Threading.Tasks.Task.Run(() => { while (Host.Field<bool>(window, "loading")) System.Threading.Thread.Sleep(5); })); };
+                window.Show();
+                Host.Pump(System.Threading.Tasks.Task.Delay(300));
+                click("refresh");
+                Host.Field<TextBox>(window, "profileName").Text = "Carla";
+                click("save");
+                Assert.Equal("Anzeigename gespeichert.", status.Text);
+                string carla = Host.Field<TextBox>(window, "ownCode").Text;
+                Assert.Matches("^([A-Z0-9]{4}-){4}[A-Z0-9]{4}$", carla);
+                Host.Pump(Host.SignIn("dario"));
+                click("refresh");
+                foreach (string code in new[] { "ZZZZ", Host.Field<TextBox>(window, "ownCode").Text })
+                {
+                    friendCode.Text = code;
+                    click("add");
+                    Assert.Equal(code == "ZZZZ" ? "Diesen Freundescode gibt es nicht." : "Das ist dein eigener Freundescode.", status.Text);
+                }
+                friendCode.Text = carla.ToLowerInvariant();
+                click("add");
+                Assert.Equal("", friendCode.Text);
+                Assert.Equal(new[] { "Carla", "Anfrage gesendet" }, people.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(item => item.Text));
+                Host.Pump(Host.SignIn("carla"));
+                click("refresh");
+                people.Items[0].Selected = true;
+                Assert.Equal("Ablehnen", Host.Field<Button>(window, "remove").Text);
+                click("accept");
+                Assert.Equal("Freund hinzugefügt.", status.Text);
+                Assert.Equal("Befreundet", people.Items[0].SubItems[1].Text);
+                people.Items[0].Selected = true;
+                click("remove");
+                Assert.Empty(people.Items);
+            }
+        });
     }
 
     [Fact]
