@@ -114,9 +114,8 @@ public class ReleaseTests
         Store.Register("0.16.0");
         string desktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "PelneNor.lnk");
         Assert.Contains("Arguments=--play", File.ReadAllText(desktop));
-        Process done = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false });
-        done.WaitForExit();
-        Store.FinishRemove(done.Id);
+        var shell = Process.Start(new ProcessStartInfo("sh", "-c 'sleep 1 & echo $!'") { UseShellExecute = false, RedirectStandardOutput = true });
+        Store.FinishRemove(int.Parse(shell.StandardOutput.ReadLine()));
         Assert.False(File.Exists(Store.App));
         Assert.False(Directory.Exists(Path.Combine(Store.Root, "versions")));
         Assert.False(File.Exists(desktop));

@@ -141,7 +141,7 @@ namespace PelneNor.Distribution {
             Process.Start(copy, "--finish-remove " + Process.GetCurrentProcess().Id);
         }
         internal static void FinishRemove(int pid) {
-            try { using (var process = Process.GetProcessById(pid)) if (!process.WaitForExit(10000)) return; } catch (ArgumentException) { }
+            try { using (var process = Process.GetProcessById(pid)) if (!SpinWait.SpinUntil(() => process.HasExited, 10000)) return; } catch (ArgumentException) { }
             using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey)) if (key == null || !Root.Equals(key.GetValue("InstallLocation") as string, StringComparison.OrdinalIgnoreCase)) return;
             if (!File.Exists(App)) return;
             RemoveTree(Path.Combine(Root, "versions")); File.Delete(App); File.Delete(Path.Combine(Root, "current.txt"));

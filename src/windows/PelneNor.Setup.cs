@@ -548,7 +548,7 @@ namespace PelneNor.Distribution
                     try
                     {
                         Enabled=false;
-                        if(await LauncherUpdates.StartIfNew(lifetime.Token)){Close();return;}
+                        if(await LauncherUpdates.StartIfNew(lifetime.Token)){Enabled=true;Close();return;}
                     }
                     catch(Exception){}
                     finally{FormClosed-=closed;if(!IsDisposed)Enabled=true;}

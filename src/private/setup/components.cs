@@ -77,7 +77,7 @@ namespace PelneNor.Distribution {
             int value;
             if (!int.TryParse(pid, out value) || value <= 0) { return false; }
             try {
-                using(var process = Process.GetProcessById(value)) { return process.WaitForExit(30000); }
+                using(var process = Process.GetProcessById(value)) { return System.Threading.SpinWait.SpinUntil(() => process.HasExited, 30000); }
             } catch(ArgumentException) { return true; }
         }
 
