@@ -85,9 +85,7 @@ public class AccountTests
     public async Task PlayIsRefusedByTheLicenceService()
     {
         await Host.SignIn("bruno");
-        Directory.CreateDirectory(Path.GetDirectoryName(Store.Game("0.16.0")));
-        File.WriteAllText(Store.Game("0.16.0"), "");
-        File.WriteAllText(Path.Combine(Store.Root, "current.txt"), "0.16.0");
+        Host.Install("0.16.0");
         try
         {
             var play = Assert.Throws<IOException>(() => Store.PlaySession());

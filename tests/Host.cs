@@ -55,6 +55,14 @@ static class Host
         Pump(Membership.Request("buy", "pelnenor:899:EUR"));
     }
 
+    /// <summary>Puts placeholder files of an installed version where Store.Installed looks.</summary>
+    internal static void Install(string version)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Store.Game(version)));
+        File.WriteAllText(Store.Game(version), "");
+        File.WriteAllText(Path.Combine(Store.Root, "current.txt"), version);
+    }
+
     internal static void Uninstall()
     {
         Store.RemoveTree(Path.Combine(Store.Root, "versions"));

@@ -77,9 +77,7 @@ public class LauncherTests
                 Assert.Single(games.Items);
                 Host.Field<Button>(launcher, "filterIcon").PerformClick();
                 Assert.Empty(games.Items);
-                Directory.CreateDirectory(Path.GetDirectoryName(Store.Game("0.16.0")));
-                File.WriteAllText(Store.Game("0.16.0"), "");
-                File.WriteAllText(Path.Combine(Store.Root, "current.txt"), "0.16.0");
+                Host.Install("0.16.0");
                 search.Text = "Pelne";
                 Assert.Single(games.Items);
                 Assert.Equal("01.05.2026 12:30", Host.Field<Label>(launcher, "lastValue").Text);

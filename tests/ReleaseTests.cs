@@ -76,9 +76,7 @@ public class ReleaseTests
                 Assert.Equal(package.Length == 2 ? "Unvollständiges Spielpaket." : "Ungültiger Paketinhalt.", error.Message);
             }
 
-            Directory.CreateDirectory(Path.GetDirectoryName(Store.Game("0.17.0")));
-            File.WriteAllText(Store.Game("0.17.0"), "");
-            File.WriteAllText(Path.Combine(Store.Root, "current.txt"), "0.17.0");
+            Host.Install("0.17.0");
             var older = Assert.Throws<InvalidDataException>(() => Host.Pump(Store.Install(release, Store.Origins[0], (n, text) => { }, CancellationToken.None)));
             Assert.Equal("Eine neuere Version ist installiert.", older.Message);
             Assert.Equal("0.17.0", Current);
@@ -109,8 +107,7 @@ public class ReleaseTests
     [Fact]
     public void FinishRemoveTakesAwayWhatRegisterWrote()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Store.Game("0.16.0")));
-        File.WriteAllText(Store.Game("0.16.0"), "");
+        Host.Install("0.16.0");
         Store.Register("0.16.0");
         string desktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "PelneNor.lnk");
         Assert.Contains("Arguments=--play", File.ReadAllText(desktop));

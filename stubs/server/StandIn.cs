@@ -86,8 +86,9 @@ namespace SelroRel.StandIn
                 for (int at = 0; at < package.Length; at += ChunkSize)
                 {
                     byte[] chunk = package.Skip(at).Take(ChunkSize).ToArray();
-                    Objects[Sha(chunk)] = chunk;
-                    chunks.Add(new { sha256 = Sha(chunk), size = chunk.Length });
+                    string sha256 = Sha(chunk);
+                    Objects[sha256] = chunk;
+                    chunks.Add(new { sha256 = sha256, size = chunk.Length });
                 }
                 release = Sign(new { version = version, size = (long)package.Length, sha256 = Sha(package), chunks = chunks });
             }
