@@ -440,7 +440,7 @@ namespace PelneNor.Distribution
             releaseTitle.Text="Transport-Lkw und Forst-Pickup";releaseTitle.Font=new Font("Segoe UI",13);releaseTitle.AutoEllipsis=true;
             releaseText.Text="Fuhrpark   /   Außenposten Nord\n\nDer Lkw nimmt acht Spieler mit. Im Pickup seid ihr zu zweit unterwegs.";releaseText.ForeColor=muted;
             facts.Text="Windows 64-Bit\nKoop für 1–8 Spieler\nSelroRel Studios";facts.ForeColor=muted;infoCard.Controls.Add(facts);
-            section.Font=new Font("Segoe UI",22,FontStyle.Bold);description.ForeColor=meta.ForeColor=version.ForeColor=muted;meta.TextAlign=ContentAlignment.MiddleLeft;
+            section.Font=new Font("Segoe UI",22,FontStyle.Bold);section.UseMnemonic=false;description.ForeColor=meta.ForeColor=version.ForeColor=muted;meta.TextAlign=ContentAlignment.MiddleLeft;
             input.MaxLength=100;input.AccessibleName="Gutschein oder Spiele-Key";input.BackColor=raised;input.ForeColor=ink;
             backup.Text="Kontoschlüssel sichern";restore.Text="Konto mit Schlüssel wechseln";BuildStorefront();BuildNavigation(menu);Resize+=(s,e)=>LayoutDesktop();desktopReady=true;}
         }
@@ -471,7 +471,7 @@ namespace PelneNor.Distribution
             gamesHeading.SetBounds(10,83,200,21);
             games.SetBounds(1,107,Math.Max(120,side-3),Math.Max(60,this.side.Height-107));
             games.Columns[0].Width=games.Width-3;
-            noMatches.SetBounds(10,108,Math.Max(120,side-20),40);
+            noMatches.SetBounds(10,108,Math.Max(120,side-20),40);noMatches.BringToFront();
             redeem.SetBounds(7,2,177,28);
             state.SetBounds(198,2,Math.Max(100,w-332),28);
             friendsButton.SetBounds(w-122,2,116,28);
