@@ -37,9 +37,15 @@ public class ReleaseTests
                 Assert.True(Host.Field<Button>(launcher, "play").Visible);
                 Host.Field<Button>(launcher, "filterIcon").PerformClick();
                 Assert.Single(Host.Field<ListView>(launcher, "games").Items);
-                Host.Publish("0.16.1", Host.Game);
+                Release update = Host.Publish("0.16.1", Host.Game);
                 Host.Pump((System.Threading.Tasks.Task)Host.Call(launcher, "Check"));
                 Assert.Equal("Aktualisieren", action.Text);
+                byte[] chunk = Host.Server.Objects[update.chunks[0].sha256];
+                Host.Server.Objects[update.chunks[0].sha256] = new byte[chunk.Length];
+                Host.Pump((System.Threading.Tasks.Task)Host.Call(launcher, "Download"));
+                Assert.Equal("Installation unterbrochen. Download beschädigt.", Host.Field<Label>(launcher, "state").Text);
+                Assert.True(Host.Field<Button[]>(launcher, "tabs")[1].Enabled);
+                Host.Server.Objects[update.chunks[0].sha256] = chunk;
                 Host.Pump((System.Threading.Tasks.Task)Host.Call(launcher, "Download"));
                 Assert.Equal("0.16.1", Current);
                 Assert.Equal(new[] { "0.16.0", "0.16.1" }, Directory.GetDirectories(Path.Combine(Store.Root, "versions")).Select(Path.GetFileName).OrderBy(name => name));

@@ -600,7 +600,7 @@ namespace PelneNor.Distribution
         {
             if(busy||shopping||latest==null||!accountState.owned)return;busy=true;ShowPage(page);action.Enabled=play.Enabled=false;Release release=latest;
             try{await Task.Run(()=>Store.Install(release,origin,(n,msg)=>BeginInvoke(new Action(()=>{bar.Value=n;state.Text=msg;})),cancel.Token));latest=null;}
-            catch(Exception error){state.Text="Installation unterbrochen. "+error.Message;action.Text="Erneut versuchen";busy=false;action.Enabled=true;play.Enabled=Store.Installed()!=null;if(cancel.IsCancellationRequested)Close();return;}
+            catch(Exception error){state.Text="Installation unterbrochen. "+error.Message;action.Text="Erneut versuchen";busy=false;ShowPage(page);action.Enabled=true;play.Enabled=Store.Installed()!=null;if(cancel.IsCancellationRequested)Close();return;}
             busy=false;await Check();
         }
         [STAThread] private static void Main(string[] args)
