@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-
 namespace PelneNor.Distribution
 {
     public class Release { public string version { get; set; } public long size { get; set; } public string sha256 { get; set; } public Piece[] chunks { get; set; } }
