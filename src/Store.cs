@@ -56,7 +56,7 @@ namespace PelneNor.Distribution {
             }
         }
         public static string Hex(byte[] data) { return BitConverter.ToString(data).Replace("-", "").ToLowerInvariant(); }
-        internal static async Task Install(Release m, string origin, Action<int, string> progress, CancellationToken token) {
+        internal static async Task Install(Release release, string origin, Action<int, string> progress, CancellationToken token) {
             Directory.CreateDirectory(Root);
             var work = Path.Combine(Root, ".install-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(work);
@@ -65,36 +65,36 @@ namespace PelneNor.Distribution {
                 long done = 0;
                 using (var digest = SHA256.Create()) {
                 using (var output = File.Create(zip))
-                    foreach (var piece in m.chunks) {
+                    foreach (var piece in release.chunks) {
                         byte[] data = null;
                         for (int attempt = 0; attempt < 3; attempt++) try {
-                            data = await Fetch(origin + "/library/objects/" + piece.sha256, (int)piece.size, token).ConfigureAwait(false);
+                            data = await Fetch(origin + "/library/objects/" + piece.sha256, piece.size, token).ConfigureAwait(false);
                             using (var check = SHA256.Create()) if (data.Length != piece.size || Hex(check.ComputeHash(data)) != piece.sha256) throw new InvalidDataException("Download beschädigt.");
                             break;
                         } catch (HttpRequestException) when (attempt < 2) { await Task.Delay(500 * (attempt + 1), token).ConfigureAwait(false); }
                         token.ThrowIfCancellationRequested();
                         output.Write(data, 0, data.Length); digest.TransformBlock(data, 0, data.Length, data, 0); done += data.Length;
-                        progress((int)(88L * done / m.size), "Herunterladen   " + done / 1048576 + " / " + m.size / 1048576 + " MiB");
+                        progress((int)(88L * done / release.size), "Herunterladen   " + done / 1048576 + " / " + release.size / 1048576 + " MiB");
                     }
                 digest.TransformFinalBlock(new byte[0], 0, 0);
-                if (Hex(digest.Hash) != m.sha256) throw new InvalidDataException("Die Paketprüfung ist fehlgeschlagen.");
+                if (Hex(digest.Hash) != release.sha256) throw new InvalidDataException("Die Paketprüfung ist fehlgeschlagen.");
                 }
                 var files = Path.Combine(work, "files");
                 Directory.CreateDirectory(files);
                 await Task.Run(() => Extract(zip, files, progress, token), token).ConfigureAwait(false);
-                var target = Path.Combine(Store.Root, "versions", m.version);
-                var before = Store.Installed();
-                if (before != null && new Version(before) > new Version(m.version)) throw new InvalidDataException("Eine neuere Version ist installiert.");
+                var target = Path.Combine(Root, "versions", release.version);
+                var before = Installed();
+                if (before != null && new Version(before) > new Version(release.version)) throw new InvalidDataException("Eine neuere Version ist installiert.");
                 token.ThrowIfCancellationRequested();
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
-                if (Directory.Exists(target)) { if (before != m.version) Store.RemoveTree(target); else return; }
+                if (Directory.Exists(target)) { if (before != release.version) RemoveTree(target); else return; }
                 Directory.Move(files, target);
-                Store.Register(m.version);
-                var current = Path.Combine(Root, "current.txt"); var pending = Path.Combine(work, "current.txt"); File.WriteAllText(pending, m.version, Encoding.ASCII);
+                Register(release.version);
+                var current = Path.Combine(Root, "current.txt"); var pending = Path.Combine(work, "current.txt"); File.WriteAllText(pending, release.version, Encoding.ASCII);
                 if (File.Exists(current)) File.Replace(pending, current, null); else File.Move(pending, current);
-                foreach (var old in Directory.GetDirectories(Path.GetDirectoryName(target))) { var name = Path.GetFileName(old); if (name != m.version && name != before && Number.IsMatch(name)) try { Store.RemoveTree(old); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+                foreach (var old in Directory.GetDirectories(Path.GetDirectoryName(target))) { var name = Path.GetFileName(old); if (name != release.version && name != before && Number.IsMatch(name)) try { RemoveTree(old); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
                 progress(100, "Spielbereit");
-            } finally { try { Store.RemoveTree(work); } catch (IOException) { } }
+            } finally { try { RemoveTree(work); } catch (IOException) { } }
         }
         internal static void Extract(string zip, string dir, Action<int, string> progress, CancellationToken token) {
             var root = Path.GetFullPath(dir) + Path.DirectorySeparatorChar; long total = 0; int extracted = 0;
