@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
+using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
 namespace PelneNor.Distribution
@@ -82,7 +83,7 @@ namespace PelneNor.Distribution
             using (HttpResponseMessage response = await Store.Http.PostAsync(Endpoint + "token", content).ConfigureAwait(false))
             {
                 if (!response.IsSuccessStatusCode) throw new IOException("Bitte erneut mit deinem SelroRel-Konto anmelden.");
-                System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+                JavaScriptSerializer serializer = new JavaScriptSerializer();
                 Tokens tokens = serializer.Deserialize<Tokens>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                 if (tokens == null || string.IsNullOrEmpty(tokens.access_token) || string.IsNullOrEmpty(tokens.refresh_token))
                     throw new IOException("Der Kontodienst hat keine vollständige Sitzung zurückgegeben.");

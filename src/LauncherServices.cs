@@ -1,10 +1,15 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
 namespace PelneNor.Distribution {
@@ -16,15 +21,14 @@ namespace PelneNor.Distribution {
     }
 
     internal static class LauncherUpdates {
-        internal const string Channel = ""
-            + "selrorel-launcher/" + "stable";
-        private static readonly string LegacyApp = Path.Combine(Store.Root, "PelneNor Launcher.exe");
-        private const string LegacyName = "PelneNor" + " Launcher.exe";
+        internal const string Channel = "selrorel-launcher/stable";
+        private static readonly string LegacyApp = Path.Combine(Store.Root, LegacyName);
+        private const string LegacyName = "PelneNor Launcher.exe";
         internal const string MigrationMarker = "selrorel-migration.txt";
 
         internal static ClientRelease Verify(byte[] document) {
-            var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-            var envelope = serializer.Deserialize<Envelope>(System.Text.Encoding.UTF8.GetString(document));
+            var serializer = new JavaScriptSerializer();
+            var envelope = serializer.Deserialize<Envelope>(Encoding.UTF8.GetString(document));
             var payload = Convert.FromBase64String(envelope.payload);
             using (var key = new RSACryptoServiceProvider(new CspParameters(24) { Flags = CspProviderFlags.CreateEphemeralKey })) {
                 using (var reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("release-key.xml"))) {
@@ -34,7 +38,7 @@ namespace PelneNor.Distribution {
                     throw new InvalidDataException("Ungültige Signatur für das Launcher-Update.");
                 }
             }
-            var release = serializer.Deserialize<ClientRelease>(System.Text.Encoding.UTF8.GetString(payload));
+            var release = serializer.Deserialize<ClientRelease>(Encoding.UTF8.GetString(payload));
             if (release.channel != Channel || release.size < 1 || release.size > 16777216 || !Regex.IsMatch(release.sha256 ?? "", "\\A[a-f0-9]{64}\\z")) {
                 throw new InvalidDataException("Ungültiger Launcher-Updatekanal.");
             }
@@ -42,8 +46,8 @@ namespace PelneNor.Distribution {
             return release;
         }
 
-        internal static async Task<bool> StartIfNew(System.Threading.CancellationToken lifetime) {
-            using (var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(lifetime)) {
+        internal static async Task<bool> StartIfNew(CancellationToken lifetime) {
+            using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime)) {
                 timeout.CancelAfter(TimeSpan.FromSeconds(15));
                 var document = Verify(await Store.Fetch(Store.Origins[0] + "/api/launcher/stable.json", 16000, timeout.Token));
                 if (new Version(document.version) <= Assembly.GetExecutingAssembly().GetName().Version) {
@@ -76,7 +80,7 @@ namespace PelneNor.Distribution {
             int value;
             if (!int.TryParse(pid, out value) || value <= 0) { return false; }
             try {
-                using(var process = Process.GetProcessById(value)) { return System.Threading.SpinWait.SpinUntil(() => process.HasExited, 30000); }
+                using(var process = Process.GetProcessById(value)) { return SpinWait.SpinUntil(() => process.HasExited, 30000); }
             } catch(ArgumentException) { return true; }
         }
 
@@ -131,14 +135,12 @@ namespace PelneNor.Distribution {
     }
 
     internal static class Membership {
-        private const string Settings = "" +
-            "Software\\SelroRel Studios" +
-            "\\Launcher";
+        private const string Settings = "Software\\SelroRel Studios\\Launcher";
         internal static string Secret() {
             using (var key = Registry.CurrentUser.CreateSubKey(Settings)) {
                 var protectedSecret = key.GetValue("Account") as byte[];
                 if (protectedSecret != null) {
-                    return System.Text.Encoding.ASCII.GetString(ProtectedData.Unprotect(protectedSecret, null, DataProtectionScope.CurrentUser));
+                    return Encoding.ASCII.GetString(ProtectedData.Unprotect(protectedSecret, null, DataProtectionScope.CurrentUser));
                 }
                 var random = new byte[32];
                 using (var generator = RandomNumberGenerator.Create()) { generator.GetBytes(random); }
@@ -151,20 +153,20 @@ namespace PelneNor.Distribution {
         internal static void Save(string value) {
             if (!Regex.IsMatch(value, "\\A[a-f0-9]{64}\\z")) { throw new FormatException("Der Kontoschlüssel muss 64 Zeichen lang sein."); }
             using (var key = Registry.CurrentUser.CreateSubKey(Settings)) {
-                key.SetValue("Account", ProtectedData.Protect(System.Text.Encoding.ASCII.GetBytes(value), null, DataProtectionScope.CurrentUser));
+                key.SetValue("Account", ProtectedData.Protect(Encoding.ASCII.GetBytes(value), null, DataProtectionScope.CurrentUser));
             }
         }
 
         internal static Task<AccountState> Request(string operation, string body) { return Request<AccountState>(operation, body); }
 
         internal static async Task<T> Request<T>(string operation, string body) {
-            using (var request = new System.Net.Http.HttpRequestMessage(body == null ? System.Net.Http.HttpMethod.Get : System.Net.Http.HttpMethod.Post, Store.Origins[0] + "/api/store/" + operation))
+            using (var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, Store.Origins[0] + "/api/store/" + operation))
             {
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", await AccountLogin.Bearer().ConfigureAwait(false));
-                if(body != null) { request.Content = new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "text/plain"); }
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await AccountLogin.Bearer().ConfigureAwait(false));
+                if(body != null) { request.Content = new StringContent(body, Encoding.UTF8, "text/plain"); }
                 using (var response = await Store.Http.SendAsync(request).ConfigureAwait(false))
                 {
-                    var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+                    var serializer = new JavaScriptSerializer();
                     var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     if(!response.IsSuccessStatusCode) {
                         string error = "Der Dienst ist gerade nicht erreichbar (" + (int)response.StatusCode + ").";
@@ -172,7 +174,7 @@ namespace PelneNor.Distribution {
                             var account = serializer.Deserialize<AccountState>(text);
                             if(account != null && !string.IsNullOrEmpty(account.error)) { error = account.error; }
                         }
-                        throw new System.IO.IOException(error);
+                        throw new IOException(error);
                     }
                     return serializer.Deserialize<T>(text);
                 }
