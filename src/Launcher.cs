@@ -275,7 +275,7 @@ namespace PelneNor.Distribution
                 dialog.MaximizeBox=false;
                 dialog.MinimizeBox=false;
                 Label title=new Label{Text="Spielername beim Start (optional)",AutoSize=true,Location=new Point(16,16)};
-                TextBox field=new TextBox{MaxLength=24,BackColor=rail,ForeColor=ink,Text=Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\SelroRel Studios\PelneNor\Launcher","PlayerName","") as string};
+                TextBox field=new TextBox{MaxLength=24,BackColor=rail,ForeColor=ink,Text=Microsoft.Win32.Registry.GetValue(Store.HistoryKey,"PlayerName","") as string};
                 field.SetBounds(16,45,358,28);
                 Button save=new Button{Text="Speichern"};
                 ButtonStyle(save);
@@ -287,7 +287,7 @@ namespace PelneNor.Distribution
                         MessageBox.Show(dialog,"Erlaubt sind Buchstaben, Zahlen, Leerzeichen, Punkt, Bindestrich und Unterstrich.");
                         return;
                     }
-                    Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\SelroRel Studios\PelneNor\Launcher","PlayerName",name);
+                    Microsoft.Win32.Registry.SetValue(Store.HistoryKey,"PlayerName",name);
                     dialog.DialogResult=DialogResult.OK;
                 };
                 dialog.Controls.AddRange(new Control[]{title,field,save});
@@ -326,7 +326,7 @@ namespace PelneNor.Distribution
         {
             base.OnHandleCreated(e);
             if(SystemInformation.HighContrast)return;
-            int dark=1,color=ColorTranslator.ToWin32(Color.FromArgb(23,29,38));
+            int dark=1,color=ColorTranslator.ToWin32(rail);
             if(DwmSetWindowAttribute(Handle,20,ref dark,4)!=0)DwmSetWindowAttribute(Handle,19,ref dark,4);
             DwmSetWindowAttribute(Handle,35,ref color,4);
         }
@@ -372,7 +372,7 @@ namespace PelneNor.Distribution
             menu.Items.Add(app);
             ToolStripMenuItem view=new ToolStripMenuItem("Ansicht");
             view.DropDownItems.Add("Bibliothek",null,(s,e)=>{if(!NavigationLocked)ShowPage(0);});
-            view.DropDownItems.Add("Shop",null,(s,e)=>{if(!NavigationLocked)ShowPage(1);});
+            view.DropDownItems.Add("Shop",null,(s,e)=>{if(!NavigationLocked)ShowPage(CatalogPage);});
             menu.Items.Add(view);
             ToolStripMenuItem help=new ToolStripMenuItem("Hilfe");
             help.DropDownItems.Add("Steuerung und Konto",null,(s,e)=>MessageBox.Show(this,"Installiere PelneNor in deiner Bibliothek. Mit Spielen startest du das installierte Spiel. Gutscheine und Spiele-Keys löst du im Kontobereich ein.","SelroRel - Launcher"));
@@ -417,8 +417,8 @@ namespace PelneNor.Distribution
             settings.Click+=(s,e)=>GameSettings();
             actionStrip.Controls.Add(settings);
             play.BackColor=Color.FromArgb(76,139,38);play.Font=new Font("Segoe UI",15,FontStyle.Bold);commerceAction.BackColor=accent;commerceAction.ForeColor=rail;
-            action.Text="Version prüfen";Link(discover,actionStrip,"Zum Shop",1);discover.BackColor=accent;discover.ForeColor=rail;
-            Link(shopLink,links,"Shopseite",3);Link(libraryLink,links,"Bibliothek",0);
+            action.Text="Version prüfen";Link(discover,actionStrip,"Zum Shop",CatalogPage);discover.BackColor=accent;discover.ForeColor=rail;
+            Link(shopLink,links,"Shopseite",ProductPage);Link(libraryLink,links,"Bibliothek",0);
             Link(redeem,footer,"＋  Spiele-Key einlösen",2);
             footer.Controls.Add(state);state.ForeColor=muted;state.TextAlign=ContentAlignment.MiddleRight;state.AutoEllipsis=true;
             state.TextChanged+=(s,e)=>hints.SetToolTip(state,state.Text);
@@ -454,35 +454,35 @@ namespace PelneNor.Distribution
         private void LayoutDesktop()
         {
             if(!desktopReady)return;
-            int w=ClientSize.Width,h=ClientSize.Height,side=page==0?Math.Min(300,Math.Max(210,w/6)):0,m=64;
+            int w=ClientSize.Width,h=ClientSize.Height,sideW=page==0?Math.Min(300,Math.Max(210,w/6)):0,m=64;
             header.SetBounds(0,0,w,56);footer.SetBounds(0,h-32,w,32);navBack.SetBounds(6,23,27,28);navForward.SetBounds(34,23,27,28);
-            foreach(int i in new[]{1,0,2}){Button b=tabs[i];Size size=TextRenderer.MeasureText(b.Text,b.Font);int tw=size.Width+30;b.SetBounds(m,22,tw,30);m+=tw+3;}      int selected=page==3?1:page;
+            foreach(int i in new[]{1,0,2}){Button b=tabs[i];Size size=TextRenderer.MeasureText(b.Text,b.Font);int tw=size.Width+30;b.SetBounds(m,22,tw,30);m+=tw+3;}      int selected=page==ProductPage?CatalogPage:page;
             foreach(Button b in tabs)b.ForeColor=b==tabs[selected]?accent:ink;
             stripe.SetBounds(tabs[selected].Left+9,52,tabs[selected].Width-18,3);
             balance.SetBounds(w-245,4,221,28);
-            this.side.SetBounds(0,56,side,h-56-32);
-            searchBar.SetBounds(8,41,Math.Max(150,side-16),32);
+            side.SetBounds(0,56,sideW,h-56-32);
+            searchBar.SetBounds(8,41,Math.Max(150,sideW-16),32);
             searchIcon.SetBounds(0,0,32,32);
             filterIcon.SetBounds(searchBar.Width-32,0,32,32);
             search.SetBounds(36,(32-search.PreferredHeight)/2,searchBar.Width-72,search.PreferredHeight);
             gamesHeading.SetBounds(10,83,200,21);
-            games.SetBounds(1,107,Math.Max(120,side-3),Math.Max(60,this.side.Height-107));
+            games.SetBounds(1,107,Math.Max(120,sideW-3),Math.Max(60,side.Height-107));
             games.Columns[0].Width=games.Width-3;
-            noMatches.SetBounds(10,108,Math.Max(120,side-20),40);noMatches.BringToFront();
+            noMatches.SetBounds(10,108,Math.Max(120,sideW-20),40);noMatches.BringToFront();
             redeem.SetBounds(7,2,177,28);
             state.SetBounds(198,2,Math.Max(100,w-332),28);
             friendsButton.SetBounds(w-122,2,116,28);
-            viewport.SetBounds(side+2,56,w-side-2,h-56-32);
-            if(page==1||page==3){SizeStorefront();return;}
+            viewport.SetBounds(sideW+2,56,w-sideW-2,h-56-32);
+            if(page==CatalogPage||page==ProductPage){SizeStorefront();return;}
             int iw=viewport.ClientSize.Width,artH=iw*548/1800,actionY=artH+8,buttonW=Math.Min(184,iw/4);
             content.Size=new Size(iw,page==2?425:artH+302);
             cover.SetBounds(0,0,iw,artH);
             actionStrip.SetBounds(0,artH,iw,62);
             play.SetBounds(16,8,buttonW,44);
             discover.SetBounds(16,8,buttonW,44);
-            bool useful=play.Visible;
-            action.SetBounds(useful?buttonW+23:16,8,useful?134:buttonW,44);
-            int statsX=useful&&accountState.owned?buttonW+174:buttonW+39;
+            bool playShown=play.Visible;
+            action.SetBounds(playShown?buttonW+23:16,8,playShown?134:buttonW,44);
+            int statsX=playShown&&accountState.owned?buttonW+174:buttonW+39;
             platformCaption.SetBounds(statsX,10,115,18);platformValue.SetBounds(statsX,29,115,22);
             versionCaption.SetBounds(statsX+130,10,110,18);version.SetBounds(statsX+130,29,125,24);
             int field=Math.Min(164,(iw-statsX-60)/2);
